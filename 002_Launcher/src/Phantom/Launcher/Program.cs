@@ -115,7 +115,7 @@ internal sealed class LauncherForm : Form
     /// </summary>
     static async Task<bool> SameFile(string firstPath, string secondPath)
     {
-        await using var first = File.OpenRead(firstPath); await using var second = File.OpenRead(secondPath);
-        return (await System.Security.Cryptography.SHA256.HashDataAsync(first)).SequenceEqual(await System.Security.Cryptography.SHA256.HashDataAsync(second));
+        using var first = File.OpenRead(firstPath); using var second = File.OpenRead(secondPath);
+        return Enumerable.SequenceEqual(await System.Security.Cryptography.SHA256.HashDataAsync(first), await System.Security.Cryptography.SHA256.HashDataAsync(second));
     }
 }
