@@ -18,7 +18,7 @@ public sealed class LicenseRejectedException : Exception
 public sealed class LicenseApi : IDisposable
 {
     public static readonly string Root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Phantom");
-    private readonly HttpClient http = new() { BaseAddress = new("https://licenses.vendor.example"), Timeout = TimeSpan.FromSeconds(15) };
+    private readonly HttpClient http = new() { BaseAddress = new(Environment.GetEnvironmentVariable("PHANTOM_SERVER") ?? "https://licenses.vendor.example"), Timeout = TimeSpan.FromSeconds(15) };
     public string Device { get; }
     public string Token { get; private set; } = "";
     public Lease? Current { get; private set; }
