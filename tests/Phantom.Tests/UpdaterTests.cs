@@ -1,5 +1,4 @@
 using System.Net;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Phantom.Client;
@@ -44,8 +43,7 @@ public sealed class UpdaterTests : IDisposable
     {
         var body = Encoding.UTF8.GetBytes(text);
         files["/api/releases/app/" + version + "/files/" + path] = body;
-        using var sha = SHA256.Create();
-        return new(path, body.Length, BitConverter.ToString(sha.ComputeHash(body)).Replace("-", ""));
+        return new(path, body.Length, Protocol.Hash(text));
     }
 
     [Fact]
