@@ -108,9 +108,9 @@ public sealed class LicenseApi : IDisposable
         Directory.CreateDirectory(Path.GetDirectoryName(target)!);
         var partial = target + ".part";
         // Resume from the length of the .part file. A part longer than the declared size cannot be
-        // a prefix, so it is discarded.
+        // a prefix, and one that already holds it leaves no range to ask for, so either is discarded.
         long offset = File.Exists(partial) ? new FileInfo(partial).Length : 0;
-        if (offset > file.Size) { File.Delete(partial); offset = 0; }
+        if (offset >= file.Size) { File.Delete(partial); offset = 0; }
         // Each segment is escaped on its own so that slashes stay path separators.
         var path = "/api/releases/" + manifest.Kind + "/" + Uri.EscapeDataString(manifest.Version) + "/files/" + string.Join('/', file.Path.Split('/').Select(Uri.EscapeDataString));
         using var request = new HttpRequestMessage(HttpMethod.Get, path);

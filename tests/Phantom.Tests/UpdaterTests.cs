@@ -33,6 +33,7 @@ public sealed class UpdaterTests : IDisposable
                 lock (requests) requests.Add(path + (range is null ? "" : " " + range));
                 if (!files.TryGetValue(path, out var body)) { context.Response.StatusCode = 404; context.Response.Close(); continue; }
                 var offset = range is null ? 0 : int.Parse(range.Substring("bytes=".Length).TrimEnd('-'));
+                if (offset >= body.Length && offset > 0) { context.Response.StatusCode = 416; context.Response.Close(); continue; }
                 if (offset > 0) { context.Response.StatusCode = 206; context.Response.Headers["Content-Range"] = "bytes " + offset + "-" + (body.Length - 1) + "/" + body.Length; }
                 context.Response.Close(body.Skip(offset).ToArray(), false);
             }
@@ -81,6 +82,9 @@ public sealed class UpdaterTests : IDisposable
             File.Delete(target);
             await Assert.ThrowsAsync<InvalidDataException>(() => api.Download(manifest, manifest.Files[0] with { Sha256 = new string('0', 64) }, target, null));
             Assert.False(File.Exists(target));
+            File.WriteAllText(target + ".part", "0123456789");
+            await api.Download(manifest, manifest.Files[0], target, null);
+            Assert.Equal("0123456789", File.ReadAllText(target));
         }
         finally { Directory.Delete(Path.GetDirectoryName(target)!, true); }
     }
