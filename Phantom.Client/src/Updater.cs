@@ -4,7 +4,6 @@ using Phantom.Licensing;
 namespace Phantom.Client;
 public sealed class Updater(LicenseApi api)
 {
-    private LicenseApi licenseApi = api;
     public async Task<string> Prepare(ReleaseManifest manifest, IProgress<string>? progress, CancellationToken cancellation = default)
     {
         // Kind and Version become folder names and URL parts. Version is limited to 1–60 letters,
@@ -57,7 +56,7 @@ public sealed class Updater(LicenseApi api)
                 var old = Path.Combine(basePath, previous, file.Path);
                 if (await LicenseApi.VerifyFile(old, file)) { Directory.CreateDirectory(Path.GetDirectoryName(target)!); File.Copy(old, target, true); continue; }
             }
-            await licenseApi.Download(manifest, file, target, progress, cancellation);
+            await api.Download(manifest, file, target, progress, cancellation);
         }
         // Files skipped because they were valid in the existing folder are copied now, so staging
         // is complete before the swap.
