@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.IO.Pipes;
+using System.Security.Cryptography;
 using Phantom.Client;
 namespace Phantom.Launcher;
 
@@ -96,8 +98,8 @@ internal sealed class LauncherForm : Form
         // A fresh pipe name per launch. CurrentUserOnly and a single instance admit only one
         // client from this user.
         var pipeName = "PhantomLicense-" + Guid.NewGuid().ToString("N");
-        using var pipe = new System.IO.Pipes.NamedPipeServerStream(pipeName, System.IO.Pipes.PipeDirection.Out, 1,
-            System.IO.Pipes.PipeTransmissionMode.Byte, System.IO.Pipes.PipeOptions.CurrentUserOnly | System.IO.Pipes.PipeOptions.Asynchronous);
+        using var pipe = new NamedPipeServerStream(pipeName, PipeDirection.Out, 1,
+            PipeTransmissionMode.Byte, PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
         var info = new ProcessStartInfo(exe) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(exe)! };
         info.ArgumentList.Add("--license-pipe"); info.ArgumentList.Add(pipeName);
         running = Process.Start(info) ?? throw new InvalidOperationException("Не удалось запустить программу");
@@ -116,6 +118,6 @@ internal sealed class LauncherForm : Form
     static async Task<bool> SameFile(string firstPath, string secondPath)
     {
         using var first = File.OpenRead(firstPath); using var second = File.OpenRead(secondPath);
-        return Enumerable.SequenceEqual(await System.Security.Cryptography.SHA256.HashDataAsync(first), await System.Security.Cryptography.SHA256.HashDataAsync(second));
+        return Enumerable.SequenceEqual(await SHA256.HashDataAsync(first), await SHA256.HashDataAsync(second));
     }
 }
